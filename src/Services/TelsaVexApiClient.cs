@@ -52,14 +52,14 @@ public sealed class TelsaVexApiClient : IDisposable
         };
         _httpClient = new HttpClient(handler)
         {
-            BaseAddress = new Uri(ServiceBaseUrl, UriKind.Absolute),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("TELSAVEX_SERVICE_URL") is { Length: > 0 } url ? url : ServiceBaseUrl, UriKind.Absolute),
             Timeout = TimeSpan.FromSeconds(30)
         };
         // Has no overall timeout because installers can take longer than 30 seconds. Header and
         // stall limits are enforced per download instead.
         _downloadClient = new HttpClient
         {
-            BaseAddress = new Uri(ServiceBaseUrl, UriKind.Absolute),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("TELSAVEX_SERVICE_URL") is { Length: > 0 } url ? url : ServiceBaseUrl, UriKind.Absolute),
             Timeout = Timeout.InfiniteTimeSpan
         };
         _apiKey = apiKey.Trim();
