@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TelsaVex.Client;
+
+public partial class App : Application
+{
+}
