@@ -59,7 +59,7 @@ public sealed class TelsaVexApiClient : IDisposable
         // stall limits are enforced per download instead.
         _downloadClient = new HttpClient
         {
-            BaseAddress = new Uri(Environment.GetEnvironmentVariable("TELSAVEX_SERVICE_URL") is { Length: > 0 } url ? url : ServiceBaseUrl, UriKind.Absolute),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("TELSAVEX_SERVICE_URL") is { Length: > 0 } downloadUrl ? downloadUrl : ServiceBaseUrl, UriKind.Absolute),
             Timeout = Timeout.InfiniteTimeSpan
         };
         _apiKey = apiKey.Trim();
