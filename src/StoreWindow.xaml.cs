@@ -257,6 +257,7 @@ public partial class StoreWindow : Window
         {
             tab.StorageScripts[origin] = await core.AddScriptToExecuteOnDocumentCreatedAsync(script);
         }
+        _events.Append("tab_opened", new { tabId = tab.Id, url });
         if (url is not null)
         {
             core.Navigate(url);
@@ -290,6 +291,7 @@ public partial class StoreWindow : Window
         TabStrip.Children.Remove(tab.Header);
         BrowserHost.Children.Remove(tab.View);
         tab.View.Dispose();
+        _events.Append("tab_closed", new { tabId = tab.Id });
         if (_active == tab)
         {
             ActivateTab(_tabs[^1]);
@@ -325,6 +327,7 @@ public partial class StoreWindow : Window
         if (decision.Disposition == BrowserNavigationDisposition.Blocked)
         {
             StatusText.Text = decision.Reason;
+            _events.Append("navigation_blocked", new { url, host = decision.Host, reason = decision.Reason, ruleId = decision.RuleId });
             _reporter.Record(decision.Reason);
             if (decision.IdentityMismatch)
             {
@@ -336,6 +339,7 @@ public partial class StoreWindow : Window
 
     private async Task NavigatedAsync(BrowserTab tab, CoreWebView2NavigationCompletedEventArgs e)
     {
+        _events.Append("navigation", new { tabId = tab.Id, url = tab.Url, success = e.IsSuccess });
         if (!e.IsSuccess)
         {
             // A cancelled navigation is one the rules blocked; the status already shows why.
@@ -468,6 +472,7 @@ public partial class StoreWindow : Window
         _launch.BrowserPolicy = policy;
         _launch.PolicySnapshot = snapshot;
         _reporter.UpdatePolicy(policy.Version, snapshot?.Id ?? string.Empty);
+        _events.Append("policy_applied", new { version = policy.Version, snapshotId = snapshot?.Id ?? string.Empty });
     }
 
     /// <summary>
@@ -618,7 +623,8 @@ public partial class StoreWindow : Window
 
     /// <summary>
     /// Runs a script in the page through DevTools Runtime.evaluate, awaiting a returned promise, and
-    /// gives back its JSON value (null for undefined); a script error throws with its message.
+    /// gives back its JSON value (null for undefined); a script error is refused with 400 and its
+    /// message.
     /// </summary>
     private static async Task<JsonElement> RunJsonAsync(CoreWebView2 core, string script)
     {
@@ -626,7 +632,7 @@ public partial class StoreWindow : Window
         if (answer.TryGetProperty("exceptionDetails", out var error))
         {
             var message = error.TryGetProperty("exception", out var thrown) && thrown.TryGetProperty("description", out var text) ? text.GetString() : null;
-            throw new InvalidOperationException($"页面脚本出错：{message ?? error.GetProperty("text").GetString()}");
+            throw new AgentBridgeException(400, "script_error", $"页面脚本出错：{message ?? error.GetProperty("text").GetString()}");
         }
         return answer.GetProperty("result").TryGetProperty("value", out var value) ? value : JsonSerializer.SerializeToElement<object?>(null);
     }
@@ -674,6 +680,7 @@ public partial class StoreWindow : Window
             return;
         }
         _closing = true;
+        _events.Append("session_closing", new { reason = _closeReason });
         IsEnabled = false;
         StatusText.Text = "正在保存浏览器状态并关闭会话…";
         _lifetime.Cancel();
