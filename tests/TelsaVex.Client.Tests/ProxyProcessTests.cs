@@ -17,7 +17,7 @@ public sealed class ProxyNodes : IAsyncLifetime
 
     public int Socks { get; private set; }
     public int Http { get; private set; }
-    // Sends from 127.0.0.2: the only address the Http2 node allows.
+    // Sends from 127.0.0.2: the only address the Http2 node allows, not the address it listens on.
     public int BoundSocks { get; private set; }
     public int Http2 { get; private set; }
     public int Target => ((IPEndPoint)_target.LocalEndpoint).Port;
@@ -27,7 +27,7 @@ public sealed class ProxyNodes : IAsyncLifetime
         _target.Start();
         _ = ServeAsync();
         Socks = await StartAsync("microsocks", "-i 127.0.0.1 -p {0} -u node -P secret");
-        BoundSocks = await StartAsync("microsocks", "-i 127.0.0.1 -p {0} -u local -P pass -b 127.0.0.2");
+        BoundSocks = await StartAsync("microsocks", "-i 127.0.0.1 -p {0} -u node -P secret -b 127.0.0.2");
         Http = await StartTinyproxyAsync("127.0.0.1");
         Http2 = await StartTinyproxyAsync("127.0.0.2");
     }
@@ -109,6 +109,7 @@ public sealed class ProxyNodes : IAsyncLifetime
     }
 }
 
+[Collection(StubService.Collection)]
 public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNodes>
 {
     private static ProxyConfiguration Node(string scheme, int port, string password = "secret") =>
@@ -148,7 +149,7 @@ public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNod
     [Fact]
     public async Task Local_socks5_carries_the_connection_to_the_node()
     {
-        var local = new LocalSocks5ProxySettings { Enabled = true, Host = "127.0.0.1", Port = nodes.BoundSocks, Username = "local", Password = "pass" };
+        var local = new LocalSocks5ProxySettings { Enabled = true, Host = "127.0.0.1", Port = nodes.BoundSocks, Username = "node", Password = "secret" };
         await using var proxy = await StartAsync(Node("http", nodes.Http2), local);
 
         using var response = await SendAsync(proxy, Get("/via-local"));
@@ -166,6 +167,22 @@ public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNod
         using var response = await SendAsync(proxy, Get("/"));
 
         Assert.StartsWith("HTTP/1.1 502 Bad Gateway", await response.ReadToEndAsync());
+    }
+
+    [Theory]
+    [InlineData(false, "127.0.0.1")]
+    [InlineData(true, "127.0.0.2")]
+    public async Task Egress_check_compares_the_echoed_address_with_the_node(bool sendsFromElsewhere, string egress)
+    {
+        await using var stub = await StubService.StartAsync();
+        var node = Node("socks5", sendsFromElsewhere ? nodes.BoundSocks : nodes.Socks);
+        node.EgressCheckUrl = new Uri(stub.BaseUrl, "api/client/v1/egress").ToString();
+        await using var proxy = await StartAsync(node);
+
+        var check = await proxy.VerifyEgressAsync(CancellationToken.None);
+
+        Assert.Equal((!sendsFromElsewhere, "127.0.0.1", egress), (check.Verified, check.NodeAddress, check.EgressAddress));
+        Assert.Equal(sendsFromElsewhere, check.Error.Length > 0);
     }
 
     [Fact]
