@@ -132,7 +132,7 @@ public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNod
     [Theory]
     [InlineData("http")]
     [InlineData("socks5")]
-    public async Task Requests_reach_the_target_through_the_node(string scheme)
+    public async Task RequestsReachTheTargetThroughTheNode(string scheme)
     {
         await using var proxy = await StartAsync(Node(scheme, scheme == "http" ? nodes.Http : nodes.Socks));
 
@@ -147,7 +147,7 @@ public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNod
     }
 
     [Fact]
-    public async Task Local_socks5_carries_the_connection_to_the_node()
+    public async Task LocalSocks5CarriesTheConnectionToTheNode()
     {
         var local = new LocalSocks5ProxySettings { Enabled = true, Host = "127.0.0.1", Port = nodes.BoundSocks, Username = "node", Password = "secret" };
         await using var proxy = await StartAsync(Node("http", nodes.Http2), local);
@@ -160,7 +160,7 @@ public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNod
     [Theory]
     [InlineData("http")]
     [InlineData("socks5")]
-    public async Task Wrong_node_credentials_answer_bad_gateway(string scheme)
+    public async Task WrongNodeCredentialsAnswerBadGateway(string scheme)
     {
         await using var proxy = await StartAsync(Node(scheme, scheme == "http" ? nodes.Http : nodes.Socks, "wrong"));
 
@@ -172,7 +172,7 @@ public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNod
     [Theory]
     [InlineData(false, "127.0.0.1")]
     [InlineData(true, "127.0.0.2")]
-    public async Task Egress_check_compares_the_echoed_address_with_the_node(bool sendsFromElsewhere, string egress)
+    public async Task EgressCheckComparesTheEchoedAddressWithTheNode(bool sendsFromElsewhere, string egress)
     {
         await using var stub = await StubService.StartAsync();
         var node = Node("socks5", sendsFromElsewhere ? nodes.BoundSocks : nodes.Socks);
@@ -186,7 +186,7 @@ public sealed class ProxyProcessTests(ProxyNodes nodes) : IClassFixture<ProxyNod
     }
 
     [Fact]
-    public async Task DisposeAsync_closes_open_tunnels_and_stops_listening()
+    public async Task DisposeAsyncClosesOpenTunnelsAndStopsListening()
     {
         var proxy = await StartAsync(Node("socks5", nodes.Socks));
         using var tunnel = await SendAsync(proxy, $"CONNECT 127.0.0.1:{nodes.Target} HTTP/1.1\r\n\r\n");
