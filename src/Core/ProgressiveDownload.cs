@@ -9,7 +9,7 @@ public static class ProgressiveDownload
     /// the end. Each read gets stallTimeout: a read that brings no byte in that time throws
     /// TimeoutException, and a body that ends short of expectedLength throws InvalidDataException.
     /// </summary>
-    public static async Task<long> CopyAsync(
+    public static async Task CopyAsync(
         Stream source,
         Stream destination,
         long? expectedLength,
@@ -53,6 +53,5 @@ public static class ProgressiveDownload
             throw new InvalidDataException($"下载不完整：收到 {received} 字节，应为 {expected} 字节。");
         }
         progress(received, expectedLength);
-        return received;
     }
 }
