@@ -736,7 +736,7 @@ public partial class MainWindow : Window
                 // Credentials are saved only after a successful bind so the stored port is the one
                 // actually listening.
                 AgentBridgeCredentialStore.Save(candidate);
-                AgentBridgeStatusText.Text = $"127.0.0.1:{port} · token 文件已生成";
+                AgentBridgeStatusText.Text = $"localhost:{port} · token 文件已生成";
                 return;
             }
             catch (HttpListenerException)

@@ -6,7 +6,7 @@ using EzBrowser.Core;
 namespace TelsaVex.Client.Services;
 
 /// <summary>
-/// The Agent Bridge: a local HTTP API on http://127.0.0.1:{port}/ for automation agents, each
+/// The Agent Bridge: a local HTTP API on http://localhost:{port}/ for automation agents, each
 /// request needing "Authorization: Bearer {token}" and served on its own task.
 /// </summary>
 public sealed class AgentBridgeServer : IDisposable
@@ -25,7 +25,7 @@ public sealed class AgentBridgeServer : IDisposable
         _token = token;
         _handlers = handlers;
         _logError = logError;
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _listener.Prefixes.Add($"http://localhost:{port}/");
     }
 
     public int Port { get; }
@@ -89,6 +89,7 @@ public sealed class AgentBridgeServer : IDisposable
                 {
                     AgentBridgeException refusal => (refusal.Status, refusal.Code, refusal.Message),
                     KeyNotFoundException => (404, "not_found", exception.Message),
+                    TelsaVexApiException => (502, "service_error", exception.Message),
                     InvalidOperationException when exception is not ObjectDisposedException => (409, "conflict", exception.Message),
                     OperationCanceledException when _stop.IsCancellationRequested => (503, "bridge_stopped", "Agent Bridge 已停止。"),
                     _ => (500, "internal_error", "Agent Bridge 内部错误，请查看客户端日志。")
@@ -165,7 +166,9 @@ public sealed class AgentBridgeServer : IDisposable
     {
         try
         {
-            return await JsonSerializer.DeserializeAsync<T>(request.InputStream, Json, token) ?? throw new JsonException();
+            // A request without a body is read as an empty object: its fields keep their defaults.
+            var body = request.HasEntityBody ? request.InputStream : new MemoryStream("{}"u8.ToArray());
+            return await JsonSerializer.DeserializeAsync<T>(body, Json, token) ?? throw new JsonException();
         }
         catch (JsonException)
         {

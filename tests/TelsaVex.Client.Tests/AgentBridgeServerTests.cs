@@ -55,7 +55,8 @@ public sealed class AgentBridgeServerTests : IDisposable
     [Theory]
     [InlineData("""{"allowLogin":true,"requireVerifiedEgress":false,"scripts":["ab12","cd34"]}""", "scripts 12 True False ab12,cd34")]
     [InlineData("""{"allowLogin":false,"requireVerifiedEgress":true}""", "plain 12 False True")]
-    public async Task LaunchUsesTheScriptHandlerOnlyWhenScriptsAreSent(string body, string expected)
+    [InlineData(null, "plain 12 False False")]
+    public async Task LaunchUsesTheScriptHandlerOnlyWhenScriptsAreSent(string? body, string expected)
     {
         var calls = new List<string>();
         Task<object> Record(string call)
@@ -69,7 +70,7 @@ public sealed class AgentBridgeServerTests : IDisposable
             LaunchAccountWithScriptsAsync = (id, login, egress, scripts, _) => Record($"scripts {id} {login} {egress} {string.Join(",", scripts)}")
         });
 
-        var response = await _client.PostAsync("v1/accounts/12/launch", new StringContent(body));
+        var response = await _client.PostAsync("v1/accounts/12/launch", body is null ? null : new StringContent(body));
 
         Assert.Equal("""{"sessionId":"s-1"}""", await response.Content.ReadAsStringAsync());
         Assert.Equal([expected], calls);
@@ -99,12 +100,14 @@ public sealed class AgentBridgeServerTests : IDisposable
     [InlineData("bridge", 403, "script_not_allowed", "脚本未获授权")]
     [InlineData("missing", 404, "not_found", "店铺会话不存在或已经关闭。")]
     [InlineData("state", 409, "conflict", "会话正在交接中。")]
+    [InlineData("service", 502, "service_error", "店铺已暂停。")]
     public async Task HandlerErrorsReachTheAgentWithTheirStatusAndMessage(string kind, int status, string code, string message)
     {
         Exception error = kind switch
         {
             "bridge" => new AgentBridgeException(403, "script_not_allowed", message),
             "missing" => new KeyNotFoundException(message),
+            "service" => new TelsaVexApiException(message, HttpStatusCode.Forbidden),
             _ => new InvalidOperationException(message)
         };
         // Like MainWindow's events handler, it sets the stream's headers before its session lookup fails.
@@ -205,7 +208,7 @@ public sealed class AgentBridgeServerTests : IDisposable
         probe.Stop();
         _server = new AgentBridgeServer(port, Token, handlers, (message, _) => _logged.Add(message));
         _server.Start();
-        _client.BaseAddress = new Uri($"http://127.0.0.1:{port}/");
+        _client.BaseAddress = new Uri($"http://localhost:{port}/");
         _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
     }
 }
