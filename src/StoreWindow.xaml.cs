@@ -56,12 +56,15 @@ public partial class StoreWindow : Window
           }
           if (users.length !== 1) return users.length ? 'ambiguous' : 'missing';
           set(users[0], c.username);
-          const password = all([...c.passwordSelectors, 'input[type=password]']).find(shown);
+          const findPassword = () => all([...c.passwordSelectors, 'input[type=password]']).find(shown);
+          let password = findPassword();
           if (password) set(password, c.password);
           for (const step of c.steps) {
             if (step.action === 'wait') await sleep(step.delay_ms);
             else if (step.action === 'click') document.querySelector(step.selector)?.click();
           }
+          // A password field that only the steps bring up is filled after them.
+          if (!password && (password = findPassword())) set(password, c.password);
           return 'filled';
         }
         """;
@@ -87,6 +90,7 @@ public partial class StoreWindow : Window
     /// </summary>
     private readonly Dictionary<string, string> _storageScripts = new(StringComparer.Ordinal);
     private readonly Task _startup;
+    private readonly bool _launchPolicyInstalled;
     private BrowserNavigationRules _rules;
     private CoreWebView2Environment? _environment;
     private BrowserTab? _active;
@@ -114,7 +118,7 @@ public partial class StoreWindow : Window
         _profileFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelsaVex", "profiles",
             folder.Trim('-').Length > 0 ? folder : Guid.NewGuid().ToString("N"));
         _reporter = new NavigationBlockReporter(launch.BrowserPolicy.Version, (report, token) => client.ReportNavigationBlockAsync(launch.SessionId, report, token));
-        ApplyPolicy(launch.BrowserPolicy, launch.PolicySnapshot);
+        _launchPolicyInstalled = ApplyPolicy(launch.BrowserPolicy, launch.PolicySnapshot);
         Title = TitleText.Text = $"{launch.Store.Name} · {launch.Account.Name}";
         _stateTimer.Tick += async (_, _) => await SaveStateAsync();
         Closing += StoreWindow_Closing;
@@ -172,7 +176,7 @@ public partial class StoreWindow : Window
             {
                 if (_launch.PolicySnapshot is { } snapshot)
                 {
-                    await _client.AckPolicyAsync(SessionId, snapshot, applied: true, token);
+                    await _client.AckPolicyAsync(SessionId, snapshot, _launchPolicyInstalled, token);
                     _launch.PolicyAcknowledged = true;
                 }
             }
@@ -193,10 +197,15 @@ public partial class StoreWindow : Window
                 }
             }
             Directory.CreateDirectory(_profileFolder);
+            // accept_language is an Accept-Language value ("en-US,en;q=0.9"): its tags, without
+            // q-values, go to --accept-lang, and Language takes the first one.
+            var languages = _launch.BrowserPolicy.AcceptLanguage.Split(',')
+                .Select(part => part.Split(';')[0].Trim()).Where(tag => tag.Length > 0).ToArray();
             _environment = await CoreWebView2Environment.CreateAsync(null, _profileFolder, new CoreWebView2EnvironmentOptions
             {
-                AdditionalBrowserArguments = $"--proxy-server={_proxy.ProxyServer}",
-                Language = _launch.BrowserPolicy.AcceptLanguage
+                AdditionalBrowserArguments = $"--proxy-server={_proxy.ProxyServer}" +
+                    (languages.Length > 0 ? $" --accept-lang={string.Join(',', languages)}" : string.Empty),
+                Language = languages.FirstOrDefault() ?? string.Empty
             });
             var tab = await AddTabAsync(null);
             try
@@ -310,7 +319,22 @@ public partial class StoreWindow : Window
         }
         try
         {
-            await AddTabAsync(url);
+            if (url != "about:blank")
+            {
+                await AddTabAsync(url);
+                return;
+            }
+            // A blank popup's tab is handed to the page as the popup, so the page can then set
+            // its location.
+            var deferral = e.GetDeferral();
+            try
+            {
+                e.NewWindow = (await AddTabAsync(null)).View.CoreWebView2;
+            }
+            finally
+            {
+                deferral.Complete();
+            }
         }
         catch (Exception exception)
         {
@@ -445,16 +469,12 @@ public partial class StoreWindow : Window
         try
         {
             var snapshot = await _client.GetPolicyAsync(SessionId, token);
-            var applied = true;
-            try
+            var version = snapshot.Policy.BrowserPolicy.Version;
+            var applied = ApplyPolicy(snapshot.Policy.BrowserPolicy, snapshot);
+            StatusText.Text = applied ? $"已应用店铺策略 {version}" : $"店铺策略 {version} 未通过校验，继续使用当前策略";
+            if (!applied)
             {
-                ApplyPolicy(snapshot.Policy.BrowserPolicy, snapshot);
-                StatusText.Text = $"已应用店铺策略 {snapshot.Policy.BrowserPolicy.Version}";
-            }
-            catch (Exception exception)
-            {
-                applied = false;
-                ClientLog.Error("Store policy apply failed", exception);
+                ClientLog.Info("Store policy fixtures failed", $"{SessionId} · {snapshot.Id}");
             }
             await _client.AckPolicyAsync(SessionId, snapshot, applied, token);
             _launch.PolicyAcknowledged = true;
@@ -465,14 +485,25 @@ public partial class StoreWindow : Window
         }
     }
 
+    /// <summary>
+    /// False when the policy's rules give one of the snapshot's fixtures another disposition: the
+    /// rules and snapshot in force then stay, or at launch, with no others, the launch's go in.
+    /// </summary>
     [MemberNotNull(nameof(_rules))]
-    private void ApplyPolicy(BrowserPolicy policy, PolicySnapshot? snapshot)
+    private bool ApplyPolicy(BrowserPolicy policy, PolicySnapshot? snapshot)
     {
-        _rules = new BrowserNavigationRules(_launch.Store.Name, _launch.Store.ExternalStoreId, policy);
+        var rules = new BrowserNavigationRules(_launch.Store.Name, _launch.Store.ExternalStoreId, policy);
+        var passes = rules.PassesFixtures(snapshot?.Policy.Fixtures ?? []);
+        if (!passes && _rules is not null)
+        {
+            return false;
+        }
+        _rules = rules;
         _launch.BrowserPolicy = policy;
         _launch.PolicySnapshot = snapshot;
         _reporter.UpdatePolicy(policy.Version, snapshot?.Id ?? string.Empty);
         _events.Append("policy_applied", new { version = policy.Version, snapshotId = snapshot?.Id ?? string.Empty });
+        return passes;
     }
 
     /// <summary>

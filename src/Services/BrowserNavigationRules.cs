@@ -26,7 +26,9 @@ public sealed class BrowserNavigationRules
     {
         if (url == "about:blank")
         {
-            return new(BrowserNavigationDisposition.CurrentTab, string.Empty, string.Empty, string.Empty, false);
+            // A popup opened blank is a tab of its own; where its page then goes is checked then.
+            var blank = newWindow ? BrowserNavigationDisposition.NewTab : BrowserNavigationDisposition.CurrentTab;
+            return new(blank, string.Empty, string.Empty, string.Empty, false);
         }
         Uri.TryCreate(url, UriKind.Absolute, out var uri);
         // IdnHost is the ASCII (punycode) form, the only form the block reporter accepts.
@@ -58,6 +60,15 @@ public sealed class BrowserNavigationRules
             return new(disposition, host, string.Empty, string.Empty, false);
         }
         return Block(host, string.Empty, false);
+    }
+
+    /// <summary>
+    /// True when each fixture's URL, as a navigation in the current tab, gets the disposition the
+    /// fixture names; an expected value that names no disposition never matches.
+    /// </summary>
+    public bool PassesFixtures(IEnumerable<PolicyFixture> fixtures)
+    {
+        return fixtures.All(fixture => Evaluate(fixture.Url, newWindow: false).Disposition.ToString() == fixture.Expected);
     }
 
     public static bool Matches(AuthNavigationRule rule, Uri uri)

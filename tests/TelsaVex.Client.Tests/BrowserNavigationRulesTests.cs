@@ -16,6 +16,7 @@ public sealed class BrowserNavigationRulesTests
 
     [Theory]
     [InlineData("about:blank", false, BrowserNavigationDisposition.CurrentTab, "")]
+    [InlineData("about:blank", true, BrowserNavigationDisposition.NewTab, "")]
     [InlineData("https://SELLER.example.com/home?shop_id=s1", false, BrowserNavigationDisposition.CurrentTab, "")]
     [InlineData("https://img.cdn.example.net/a.png", true, BrowserNavigationDisposition.NewTab, "")]
     [InlineData("https://passport.example.org/login/sso", true, BrowserNavigationDisposition.NewTab, "")]
@@ -55,5 +56,19 @@ public sealed class BrowserNavigationRulesTests
         Assert.True(decision.IdentityMismatch);
         Assert.Matches(@"\A[a-zA-Z0-9._-]{1,40}\z", decision.RuleId);
         Assert.Contains("shop_id", decision.RuleId);
+    }
+
+    [Theory]
+    [InlineData("Blocked", true)]
+    [InlineData("CurrentTab", false)]
+    public void PolicyInstallsOnlyWhenEveryFixtureGetsItsExpectedDisposition(string expected, bool passes)
+    {
+        var fixtures = new List<PolicyFixture>
+        {
+            new() { Url = "https://seller.example.com/home", Expected = "CurrentTab" },
+            new() { Url = "https://seller.example.com/logout", Expected = expected },
+        };
+
+        Assert.Equal(passes, _rules.PassesFixtures(fixtures));
     }
 }
