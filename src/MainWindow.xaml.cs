@@ -553,6 +553,12 @@ public partial class MainWindow : Window
             existing.Activate();
             return existing;
         }
+        // Busy with no launch in flight means a connect, refresh or update download holds the API
+        // client; connect may still be authenticating it, or dispose it if it fails.
+        if (_busy && _launchingAccounts.Count == 0)
+        {
+            throw new InvalidOperationException("客户端正忙，请稍候再启动店铺。");
+        }
         // The completion lets shutdown wait for this launch to finish, whether it succeeded or
         // failed. RunContinuationsAsynchronously keeps the waiter's continuation from running
         // inline inside this finally block.
@@ -1044,6 +1050,11 @@ public partial class MainWindow : Window
         if (_openAccountWindows.Count > 0 || _launchingAccounts.Count > 0)
         {
             MessageBox.Show("请先关闭所有店铺窗口。", "无法重置设备", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        // A connect, refresh or update download is still using the API client that reset disposes.
+        if (_busy)
+        {
             return;
         }
         if (MessageBox.Show("重置后，本机需要重新绑定店铺。继续吗？", "重置本机身份", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
