@@ -1002,10 +1002,10 @@ public partial class MainWindow : Window
             if (events.Count == 0) events = await window.WaitEventsAsync(cursor, token);
             foreach (var item in events)
             {
-                var json = System.Text.Json.JsonSerializer.Serialize(new { item.Seq, item.Ts, item.Type, item.Data });
+                var json = JsonSerializer.Serialize(new { item.Seq, item.Ts, item.Type, item.Data });
                 // Each event is a Server-Sent Events frame: "id:", "event:" and "data:" lines
                 // ended by a blank line. Flushing per event delivers it without buffering.
-                await response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes($"id: {item.Seq}\nevent: {item.Type}\ndata: {json}\n\n"), token);
+                await response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes($"id: {item.Seq}\nevent: {item.Type}\ndata: {json}\n\n"), token);
                 await response.OutputStream.FlushAsync(token);
                 cursor = item.Seq;
                 // The stream ends once the session reports it is closing, because no further
