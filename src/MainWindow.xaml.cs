@@ -150,8 +150,7 @@ public partial class MainWindow : Window
             port = 7890;
         }
         _settings.LocalSocks5Port = port;
-        // An empty API key is passed here; what SecureSettingsStore.Save does with it is not
-        // shown.
+        // An empty API key keeps the stored one.
         _settingsStore.Save(_settings, string.Empty);
     }
 
