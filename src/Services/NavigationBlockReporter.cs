@@ -1,14 +1,15 @@
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
 
 namespace TelsaVex.Client.Services;
 
 public sealed record NavigationBlockReport(
-    [property: System.Text.Json.Serialization.JsonPropertyName("host")] string Host,
-    [property: System.Text.Json.Serialization.JsonPropertyName("policy_version")] string PolicyVersion,
-    [property: System.Text.Json.Serialization.JsonPropertyName("snapshot_id")] string SnapshotId = "",
-    [property: System.Text.Json.Serialization.JsonPropertyName("rule_id")] string RuleId = "",
-    [property: System.Text.Json.Serialization.JsonPropertyName("reason")] string Reason = "host_denied");
+    [property: JsonPropertyName("host")] string Host,
+    [property: JsonPropertyName("policy_version")] string PolicyVersion,
+    [property: JsonPropertyName("snapshot_id")] string SnapshotId = "",
+    [property: JsonPropertyName("rule_id")] string RuleId = "",
+    [property: JsonPropertyName("reason")] string Reason = "host_denied");
 
 public sealed class NavigationBlockReporter : IAsyncDisposable
 {
